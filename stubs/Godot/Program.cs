@@ -60,7 +60,9 @@ public static class GodotStandIn
         if (release)
         {
             File.WriteAllText(output, Game);
-            File.SetUnixFileMode(output, File.GetUnixFileMode(output) | UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute);
+            if (!OperatingSystem.IsWindows())
+                File.SetUnixFileMode(output, File.GetUnixFileMode(output) |
+                    UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute);
         }
         return 0;
     }
