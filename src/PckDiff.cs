@@ -52,8 +52,7 @@ public static class PckDiff
             w.Write(0L); // directory offset
         w.Write(new byte[16 * sizeof(uint)]); // reserved
 
-        var fileBase = 0L;
-        var dirOffset = 0L;
+        long fileBase, dirOffset = 0;
         if (version[0] < 3)
         {
             WriteDirectory(w, files);

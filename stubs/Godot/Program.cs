@@ -81,8 +81,9 @@ public static class GodotStandIn
 
     private static void Pack(string root, IEnumerable<string> files, string output)
     {
-        var sources = files.Select(f => Path.Combine(root, f))
-            .Select(f => new PckDiff.Source(PathRules.ToRel(root, f), f, 0, new FileInfo(f).Length)).ToList();
+        var sources = (from rel in files
+                       let path = Path.Combine(root, rel)
+                       select new PckDiff.Source(rel, path, 0, new FileInfo(path).Length)).ToList();
         PckDiff.Write(output, PckVersion, sources);
     }
 
