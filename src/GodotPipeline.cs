@@ -393,7 +393,6 @@ public static class GodotPck
 {
     private const uint Magic = 0x43504447;
     private const uint DirEncrypted = 1;
-    private const uint RelFileBase = 2;
     private const uint FileEncrypted = 1;
     private const uint FileRemoval = 2;
 
@@ -459,10 +458,8 @@ public static class GodotPck
                 throw new InvalidDataException(pckPath + ": " + name + " is encrypted");
             }
 
-            if ((flags & RelFileBase) != 0)
-            {
-                offset += baseOffset;
-            }
+            // Offsets count from the file base, with or without the flag that makes the base relative to an embedded pck.
+            offset += baseOffset;
 
             if (name.StartsWith("res://", StringComparison.Ordinal))
             {

@@ -19,6 +19,10 @@ public class PckTests
         Assert.Equal("tempo", File.ReadAllText(ws.P("x/music/theme.tres")));
         Assert.False(PckFormat.IsEncrypted(pck));
         var bytes = File.ReadAllBytes(pck);
+        bytes[20] = 0; // no flags, as a Godot 4.3 export writes: offsets still count from the file base
+        File.WriteAllBytes(pck, bytes);
+        Assert.Equal(1, GodotPck.Extract(pck, p => p.StartsWith("music/"), ws.P("y")));
+        Assert.Equal("tempo", File.ReadAllText(ws.P("y/music/theme.tres")));
         bytes[20] = 1; // the directory-encrypted flag
         File.WriteAllBytes(pck, bytes);
         Assert.True(PckFormat.IsEncrypted(pck));
