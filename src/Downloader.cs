@@ -38,7 +38,7 @@ public sealed class Downloader
     public async Task<string> FetchBlobAsync(ManifestFile f, string downloadDir, IProgress<long>? progress, CancellationToken ct)
     {
         Directory.CreateDirectory(downloadDir);
-        var target = Path.Combine(downloadDir, f.Sha256);
+        var target = PathRules.ToLocal(downloadDir, f.Sha256);
         // A complete, verified blob is reused without any network I/O.
         if (File.Exists(target) && new FileInfo(target).Length == f.Size && Hashing.Sha256File(target) == f.Sha256)
         {
@@ -52,6 +52,7 @@ public sealed class Downloader
 
         return await Retry(async () =>
         {
+            RollBack(); // a failed attempt's reports are taken back before the retry
             var part = target + ".part";
             await DownloadPart(f, part, Report, RollBack, ct);
             if (new FileInfo(part).Length != f.Size || Hashing.Sha256File(part) != f.Sha256)
