@@ -23,8 +23,8 @@ public sealed partial class ReleaseBuilder
         _log = log ?? (_ => { });
     }
 
-    /// <summary>Имя delta-PCK, собранного релизом: content/patches/&lt;пять цифр&gt;.pck.</summary>
-    [GeneratedRegex(@"^" + PatchDir + @"\d{5}\.pck$", RegexOptions.IgnoreCase)]
+    /// <summary>Имя delta-PCK, собранного релизом: content/patches/&lt;пять цифр&gt;.pck или .zenronor (PackExtension).</summary>
+    [GeneratedRegex(@"^" + PatchDir + @"\d{5}\.(?:pck|zenronor)$", RegexOptions.IgnoreCase)]
     private static partial Regex GeneratedPatch();
 
     private string SnapshotDir(int release) => Path.Combine(_c.State, "releases", release.ToString("D5"));

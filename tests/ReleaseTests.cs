@@ -37,6 +37,18 @@ public class ReleaseTests
     }
 
     [Fact]
+    public void A_later_release_keeps_the_earlier_delta_packs_under_the_configured_extension()
+    {
+        using var ws = new Workspace(packExtension: ".zenronor");
+        TwoReleases(ws);
+        ws.Write("project/levels/c.tres", "third level\n");
+        var third = ws.Release("third");
+
+        Assert.NotNull(third.Manifest.Find("content/patches/00002.zenronor"));
+        Assert.NotNull(third.Manifest.Find("content/patches/00003.zenronor"));
+    }
+
+    [Fact]
     public void Rollback_republishes_an_earlier_release_under_a_new_number()
     {
         using var ws = new Workspace();

@@ -9,7 +9,7 @@ sealed class Workspace : IDisposable
     public readonly System.Collections.Concurrent.ConcurrentQueue<string> Log = new();
     public readonly PublishConfig Config;
 
-    public Workspace(int exportWorkers = 1, List<string>? shaderDrivers = null)
+    public Workspace(int exportWorkers = 1, List<string>? shaderDrivers = null, string packExtension = ".pck")
     {
         Write("project/project.godot", "config_version=5\n\n[rendering]\n");
         Write("project/export_presets.cfg", """
@@ -38,9 +38,9 @@ sealed class Workspace : IDisposable
         Config = new PublishConfig
         {
             Godot = "godot", Project = P("project"), Preset = "game", ExportDir = P("export"), Launch = "Game.exe",
-            MainPackExtension = ".zenronor", ExportWorkers = exportWorkers, ShaderDrivers = shaderDrivers ?? [],
+            PackExtension = packExtension, MainPackExtension = ".zenronor", ExportWorkers = exportWorkers, ShaderDrivers = shaderDrivers ?? [],
             State = P("state"), Out = P("out"), KeyPath = P("key.pem"), Sources = [P("export")],
-            DeltaPacks = ["content/*.pck"], Launcher = "ZenroNorLauncher.exe",
+            DeltaPacks = ["content/*" + packExtension], Launcher = "ZenroNorLauncher.exe",
         };
     }
 
