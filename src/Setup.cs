@@ -16,7 +16,7 @@ public static class Setup
 
     public const string ProductName = "ZenroNor";
 
-    /// <summary>Путь установки по умолчанию: %LocalAppData%\KaKO — папка пользователя, без прав администратора.</summary>
+    /// <summary>Путь установки по умолчанию: %LocalAppData%\ZenroNor — папка пользователя, без прав администратора.</summary>
     public static string DefaultInstallDir(string localAppData) =>
         Path.Combine(localAppData, ProductName);
 
