@@ -2,10 +2,10 @@ using System.Collections.Concurrent;
 
 namespace Zenronor.Patch.Core;
 
-/// Uploads a game-patch folder to the ZenroNor pgs CDN bucket (rule 8).
+/// Uploads a game-patch folder to the ZenroNor pgs CDN bucket.
 ///
 /// Every object passes the PathRules firewall, gets an explicit Content-Type + Cache-Control
-/// (R2 derives neither from our files - rule 8), and the manifest moves after all content; a
+/// (R2 derives neither from our files), and the manifest moves after all content; a
 /// failed or crashed run can therefore only strand unreferenced content, never break a
 /// player install in progress.
 public static class R2Uploader
@@ -16,7 +16,7 @@ public static class R2Uploader
     /// Pointer objects: players must see a new release immediately.
     public const string NoCache = "no-cache, max-age=0";
 
-    /// Content-Type + Cache-Control for an R2 key (rule 8); `rel` is relative to the prefix.
+    /// Content-Type + Cache-Control for an R2 key; `rel` is relative to the prefix.
     public static ObjectMeta MetaFor(string rel)
     {
         var name = rel[(rel.LastIndexOf('/') + 1)..];
@@ -39,7 +39,7 @@ public static class R2Uploader
     ///
     /// uploads: the files this run uploaded, relative to the patch folder.
     /// The manifest closure (every blob the manifest references) is always published
-    /// SkipIfExists (rule 2 dedup) and before the manifest objects, which publish last.
+    /// SkipIfExists (dedup) and before the manifest objects, which publish last.
     public static List<R2Item> PlanPublish(UploadConfig cfg, string outDir, IEnumerable<string> uploads)
     {
         var p = new Planner(cfg, outDir);
@@ -50,9 +50,9 @@ public static class R2Uploader
         return p.Items;
     }
 
-    /// One-time migration plan (phase1 progress.md step 4): EVERY file in the patch folder
-    /// becomes an R2 object, except dev scaffolding (incoming/) and rule-3 tempfiles.
-    /// Manifest objects and the ZenroNor-Setup downloads copy publish after everything (rule 8).
+    /// One-time migration plan: EVERY file in the patch folder
+    /// becomes an R2 object, except dev scaffolding (incoming/) and tempfiles.
+    /// Manifest objects and the ZenroNor-Setup downloads copy publish after everything.
     public static List<R2Item> PlanMigration(UploadConfig cfg, string outDir)
     {
         if (!Directory.Exists(outDir))
@@ -88,7 +88,7 @@ public static class R2Uploader
         return p.Items;
     }
 
-    /// Named downloads copies (rule 5: copies live in downloads/ ONLY), published after
+    /// Named downloads copies (copies live in downloads/ ONLY), published after
     /// everything else.
     public static List<R2Item> PlanDownloads(UploadConfig cfg, IEnumerable<string> files)
     {
@@ -125,8 +125,8 @@ public static class R2Uploader
         return string.Join(Environment.NewLine, lines);
     }
 
-    /// Publishes the plan in phase order with a bounded worker pool (concurrency limit,
-    /// rule: robust uploads - a failure never publishes the manifest). Returns counts.
+    /// Publishes the plan in phase order with a bounded worker pool (concurrency limit;
+    /// a failure never publishes the manifest). Returns counts.
     public static async Task<R2Summary> RunAsync(
         List<R2Item> plan, IObjectStore store, int parallel, Action<string> log, CancellationToken ct = default)
     {
@@ -197,7 +197,7 @@ public static class R2Uploader
     }
 
     /// Uploads one item; returns its size, or -1 if skipped because the bucket already holds
-    /// it with the local file's size (rule 2). A blob missing locally is skipped when the
+    /// it with the local file's size. A blob missing locally is skipped when the
     /// bucket holds it.
     private static async Task<long> Upload(R2Item item, IObjectStore store, CancellationToken ct)
     {
@@ -215,7 +215,7 @@ public static class R2Uploader
         return new FileInfo(item.LocalPath!).Length;
     }
 
-    /// Plan builder with the rule-8 publish order: blobs + content files, then manifest
+    /// Plan builder with the publish order: blobs + content files, then manifest
     /// objects, then the downloads copy last of all (only the content phase uploads in
     /// parallel).
     private sealed class Planner
@@ -244,7 +244,7 @@ public static class R2Uploader
         public void Add(string rel)
         {
             rel = rel.Replace('\\', '/');
-            if (rel is var r && (r == "manifest.json" || r == "manifest.sig"))
+            if (rel is "manifest.json" or "manifest.sig")
                 return; // added last, never uploaded mid-run
             if (!_seen.Add(rel))
                 return;
