@@ -269,7 +269,7 @@ public static class GodotExport
                 // Largest packs first, so the longest exports start earliest, next to the main export.
                 var queue = new ConcurrentQueue<string>(
                     toExport.OrderByDescending(n => fps[n]?.Bytes ?? 0));
-                var main0 = Task.Run(() =>
+                var mainExport = Task.Run(() =>
                 {
                     runner(main);
                     if (!File.Exists(main.Output))
@@ -293,7 +293,7 @@ public static class GodotExport
                         }
                     })).ToList();
 
-                Task.WaitAll([main0, .. tasks]);
+                Task.WaitAll([mainExport, .. tasks]);
             }
         }
         finally
