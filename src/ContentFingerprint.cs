@@ -70,7 +70,7 @@ public static class ContentFingerprint
             {
                 results[outcome.Rel] = outcome.Value;
                 totalBytes += outcome.Size;
-                foreach (var rr in outcome.Refs) Add(ExistingPrefix(project, rr));
+                foreach (var reference in outcome.Refs) Add(ExistingPrefix(project, reference));
             }
         }
 
