@@ -98,7 +98,7 @@ public static class ShaderVariants {
     private static ContentPackRecord? Build(
         PublishConfig c, string driver, IReadOnlyDictionary<string, string> fingerprints, IReadOnlyDictionary<string, ContentPackRecord> previous,
         ContentExportOptions options, Action<string> log, Action<ExportCommand> runner, Func<ExportCommand, int> packer) {
-        void loc(string m) => log("[" + driver + "] " + m);
+        void driverLog(string m) => log("[" + driver + "] " + m);
         var clock = Stopwatch.StartNew();
         var cache = CacheDir(c, driver);
         Directory.CreateDirectory(cache);
@@ -110,7 +110,7 @@ public static class ShaderVariants {
             ? new Dictionary<string, string>()
             : JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(knownPath)) ?? new();
 
-        var jobs = new List<(string key, string list)> { (GamePack, c.Preset) };
+        var jobs = new List<(string key, string preset)> { (GamePack, c.Preset) };
         foreach (var (content, contentFingerprint) in fingerprints)
             if (options.Forced(content) || !known.TryGetValue(content, out var prior) || prior != contentFingerprint ||
                 !Directory.Exists(Path.Combine(cache, content)))
@@ -130,15 +130,15 @@ public static class ShaderVariants {
         // une copie miroir du projet par export parallele : la premiere sous le nom du driver, les suivantes suffixees de leur numero
         var queue = new ConcurrentQueue<(string, string)>(jobs);
         var workers = Math.Clamp(Math.Min(c.ExportWorkers, jobs.Count), 1, 8);
-        loc($"exporting {string.Join(", ", jobs.Select(t => t.key))} with {workers} cop{(workers == 1 ? "y" : "ies")}");
+        driverLog($"exporting {string.Join(", ", jobs.Select(t => t.key))} with {workers} cop{(workers == 1 ? "y" : "ies")}");
         Task.WaitAll(Enumerable.Range(1, workers).Select(i => Task.Run(() => {
             var sandbox = ProjectMirror.PathOf(c, i == 1 ? driver : $"{driver}-{i}");
             ProjectMirror.Sync(c.Project, sandbox);
             Switch(sandbox, driver);
             while (queue.TryDequeue(out var job)) {
-                var (content, list) = job;
+                var (content, preset) = job;
                 var pckOut = Path.Combine(tmp, content + ".pck");
-                runner(new ExportCommand(c.Godot, ["--rendering-driver", driver, "--path", sandbox, "--export-pack", list, pckOut], pckOut));
+                runner(new ExportCommand(c.Godot, ["--rendering-driver", driver, "--path", sandbox, "--export-pack", preset, pckOut], pckOut));
                 if (!File.Exists(pckOut))
                     throw new InvalidOperationException("Godot export produced no " + pckOut);
                 var dest = Path.Combine(cache, content);
@@ -149,7 +149,7 @@ public static class ShaderVariants {
                     File.Delete(pckOut);
                 lock (known)
                     known[content] = content == GamePack ? "" : fingerprints[content];
-                loc($"{content}: {count} baked shaders");
+                driverLog($"{content}: {count} baked shaders");
             }
         })).ToArray());
 
@@ -178,7 +178,7 @@ public static class ShaderVariants {
             if (File.Exists(pck))
                 File.Delete(pck);
             Directory.Delete(tmp, true);
-            loc("no baked shaders");
+            driverLog("no baked shaders");
             return null;
         }
 
@@ -187,7 +187,7 @@ public static class ShaderVariants {
         ContentPackRecord record;
         if (previous.TryGetValue(PackName(driver), out var prev) && prev.Fingerprint == fingerprint && Restore(c, prev, pck)) {
             record = prev;
-            loc($"{union.Count} shaders, unchanged: reusing content/{Path.GetFileName(pck)}");
+            driverLog($"{union.Count} shaders, unchanged: reusing content/{Path.GetFileName(pck)}");
         }
         else {
             if (File.Exists(pck))
@@ -196,10 +196,10 @@ public static class ShaderVariants {
             if (!File.Exists(pck))
                 throw new InvalidOperationException("packing produced no " + pck);
             record = new ContentPackRecord(fingerprint, Hashing.Sha256File(pck), new FileInfo(pck).Length, union.Count);
-            loc($"{union.Count} shaders packed into content/{Path.GetFileName(pck)} ({record.Size / 1048576.0:F1} MB)");
+            driverLog($"{union.Count} shaders packed into content/{Path.GetFileName(pck)} ({record.Size / 1048576.0:F1} MB)");
         }
         Directory.Delete(tmp, true);
-        loc($"done in {clock.Elapsed.TotalMinutes:F1} min");
+        driverLog($"done in {clock.Elapsed.TotalMinutes:F1} min");
         return record;
     }
 
