@@ -44,7 +44,7 @@ public sealed partial class ReleaseBuilder
 
         var privateKey = PrivateKey();
         var prev = CurrentRelease();
-        var prevFiles = prev > 0
+        var prevManifest = prev > 0
             ? Manifest.Parse(File.ReadAllBytes(Path.Combine(SnapshotDir(prev), "manifest.json")))
             : null;
 
@@ -70,7 +70,7 @@ public sealed partial class ReleaseBuilder
                 _log($"indexing {rel}");
                 var index = PckIndex.FromFile(path);
                 indexes[rel] = index;
-                var prior = prevFiles?.Find(rel);
+                var prior = prevManifest?.Find(rel);
                 var kept = prior is not null && !rebase ? LoadIndex(prev, rel) : null;
                 if (prior is not null && kept is not null)
                 {
@@ -91,9 +91,9 @@ public sealed partial class ReleaseBuilder
 
         // без перебазирования ранее выпущенные delta-патчи, которых нет в исходниках,
         // переходят в новый манифест.
-        if (prevFiles is not null && !rebase)
+        if (prevManifest is not null && !rebase)
         {
-            foreach (var file in prevFiles.Files)
+            foreach (var file in prevManifest.Files)
             {
                 if (GeneratedPatch().IsMatch(file.Path) && !src.ContainsKey(file.Path))
                     manifest.Files.Add(file);
@@ -156,7 +156,7 @@ public sealed partial class ReleaseBuilder
         if (!File.Exists(Path.Combine(snapshot, "manifest.json")))
             throw new InvalidDataException($"release {target} is unknown");
 
-        var files = Manifest.Parse(File.ReadAllBytes(Path.Combine(snapshot, "manifest.json")));
+        var saved = Manifest.Parse(File.ReadAllBytes(Path.Combine(snapshot, "manifest.json")));
         var privateKey = PrivateKey();
         var release = NextRelease();
         var manifest = new Manifest
@@ -164,8 +164,8 @@ public sealed partial class ReleaseBuilder
             Release = release,
             Created = DateTimeOffset.UtcNow,
             Notes = $"rollback to {target}",
-            Launch = files.Launch,
-            Files = files.Files.ToList(),
+            Launch = saved.Launch,
+            Files = saved.Files.ToList(),
         };
         var fileSources = new Dictionary<string, string>();
         AddPackSignatures(manifest, fileSources, privateKey);
