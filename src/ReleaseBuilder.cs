@@ -23,8 +23,8 @@ public sealed partial class ReleaseBuilder
         _log = log ?? (_ => { });
     }
 
-    /// <summary>Имя delta-PCK, собранного релизом: content/patches/&lt;пять цифр&gt;.pck или .zenronor (PackExtension).</summary>
-    [GeneratedRegex(@"^" + PatchDir + @"\d{5}\.(?:pck|zenronor)$", RegexOptions.IgnoreCase)]
+    /// <summary>Имя delta-PCK, собранного релизом, без расширения пакета: content/patches/&lt;пять цифр&gt;.</summary>
+    [GeneratedRegex(@"^" + PatchDir + @"\d{5}$", RegexOptions.IgnoreCase)]
     private static partial Regex GeneratedPatch();
 
     private string SnapshotDir(int release) => Path.Combine(_c.State, "releases", release.ToString("D5"));
@@ -95,7 +95,7 @@ public sealed partial class ReleaseBuilder
         {
             foreach (var file in prevManifest.Files)
             {
-                if (GeneratedPatch().IsMatch(file.Path) && !src.ContainsKey(file.Path))
+                if (PackFiles.StripExtension(file.Path) is { } stem && GeneratedPatch().IsMatch(stem) && !src.ContainsKey(file.Path))
                     manifest.Files.Add(file);
             }
         }
